@@ -54,3 +54,8 @@ public sealed class DialogPolicy
     public static IReadOnlyList<string> ParseKeywords(string text) =>
         [.. text.Split(new[] { ',', '\n', '\r' }, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Distinct()];
 }
+
+/// <summary>페이지 스크립트 다이얼로그 종류</summary>
+public enum DialogKind { Alert, Confirm, Prompt, BeforeUnload }
+
+public enum DialogDecision { AutoAccept, Ask }

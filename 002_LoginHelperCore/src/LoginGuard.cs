@@ -75,3 +75,5 @@ public sealed class LoginGuard
         _ => "",
     };
 }
+
+public enum LoginBlock { None, NoCredentials, Failed, LockedOut, TooManyAttempts }

@@ -44,3 +44,5 @@ public static class SessionPolicy
     public static bool LooksExpired(SiteProfile profile, string finalUrl) =>
         profile.IsLoginPage(finalUrl) || profile.IsExpiredUrl(finalUrl);
 }
+
+public enum KeepAliveAction { Skip, Ping, Reload }
