@@ -8,7 +8,7 @@ namespace DesktopKit;
 
 // 배포·업데이트의 기준(packs.json)
 public sealed class KitRules {
-	static readonly JsonSerializerOptions Opts = new() { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
+	internal static readonly JsonSerializerOptions Opts = new() { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
 
 	public sealed class Rule {
 		public string Name { get; set; } = "";
@@ -47,7 +47,7 @@ public sealed class KitRules {
 	// publish 결과를 팩 zip 으로 — (이름, sha256, size, 파일명). 파일명은 sha 가 드러나게 pack-<sha>.zip
 	public List<KitPack> Build(string publishDir, string outDir, Action<string> log = null) {
 		Directory.CreateDirectory(outDir);
-		var root = Path.GetFullPath(publishDir).TrimEnd('\\') + '\\';
+		var root = Path.GetFullPath(publishDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 		// Sorting with ordinal order fixes the entry order, so the same files always give the same
 		// zip bytes and the same sha.
 		var group = Directory.GetFiles(root, "*", SearchOption.AllDirectories)
@@ -65,9 +65,9 @@ public sealed class KitRules {
 			var tmp = Path.Combine(outDir, "_" + p.Name + ".zip");
 			using (var fs = File.Create(tmp))
 			using (var za = new ZipArchive(fs, ZipArchiveMode.Create)) {
-				// The mount prefix is normalized to end in one backslash so it lines up with the
+				// The mount prefix is normalized to end in one path separator so it lines up with the
 				// relative paths.
-				var mount = p.Mount is { Length: > 0 } ? p.Mount.TrimEnd('/', '\\') + '\\' : null;
+				var mount = p.Mount is { Length: > 0 } ? p.Mount.TrimEnd('/', '\\') + Path.DirectorySeparatorChar : null;
 				foreach (var rel in files) {
 					// 마운트 팩은 마운트 폴더 아래 경로를 zip 루트에 둬요
 					var entryRel = mount != null && rel.StartsWith(mount, StringComparison.OrdinalIgnoreCase)

@@ -82,7 +82,7 @@ public sealed class KitUpdater : IDisposable {
 			if (installed == null || KitVersion.Newer(current, installed) || KitLayout.InstallId(app) == null)
 				KitLayout.WriteInstallJson(app, installed != null && !KitVersion.Newer(current, installed) ? installed : current);
 			// 제어판 표시 버전 — 지금 버전으로
-			using var k = Registry.CurrentUser.OpenSubKey(app.UninstallKey, true);
+			using var k = Registry.CurrentUser?.OpenSubKey(app.UninstallKey, true);
 			// Only written when different, so an unchanged key is left alone.
 			if (k != null && k.GetValue("DisplayVersion") as string != current) k.SetValue("DisplayVersion", current);
 		} catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException) { }
