@@ -199,6 +199,12 @@ public sealed class DesktopKitTests : IDisposable {
 		Assert.Equal(baseUrl + "Setup.exe", updater.SetupUrl);
 		Assert.Equal(app.VersionDir("1.0.0"), KitLayout.CurrentVersionDir(app));
 
+		Publish("1.1.0");
+		foreach (var zip in Directory.GetFiles(Server, "pack-*.zip")) File.WriteAllText(zip, "바뀐 팩");
+		await updater.CheckNowAsync();
+		Assert.Equal((KitUpdateState.Failed, "팩 runtime 이 매니페스트의 sha256 과 달라요."), (updater.State, updater.Error));
+		Assert.Equal(app.VersionDir("1.0.0"), KitLayout.CurrentVersionDir(app));
+
 		lock (requests) requests.Clear();
 		using var outside = new KitUpdater(app, "1.0.0", Path.Combine(work, "publish-2.0.0"), TimeSpan.FromHours(1), () => true);
 		await outside.CheckNowAsync();
