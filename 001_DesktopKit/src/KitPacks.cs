@@ -9,9 +9,8 @@ public static class KitPacks {
 
 	// sha256 → 그 팩이 둔 파일들. 기록이 없으면 빈 것
 	public static Dictionary<string, List<string>> ReadRecord(string dir) {
-		var path = dir == null ? null : Path.Combine(dir, RecordName);
-		return path != null && File.Exists(path)
-			? JsonSerializer.Deserialize<Dictionary<string, List<string>>>(File.ReadAllText(path)) : new();
+		return dir != null && File.Exists(Path.Combine(dir, RecordName))
+			? JsonSerializer.Deserialize<Dictionary<string, List<string>>>(File.ReadAllText(Path.Combine(dir, RecordName))) : new();
 	}
 
 	// 일반 팩은 기록에 있고 파일이 다 있으면, 마운트 팩은 공유 저장소가 있으면 다시 써요
