@@ -63,12 +63,13 @@ public sealed class DesktopKitTests : IDisposable {
 	}
 
 	// 팩을 짓고 서명된 매니페스트를 서버 폴더에
-	void Publish(string version, string appText = "app", string appId = "test", string minVersion = "", string privateKey = null) {
+	List<KitPack> Publish(string version, string appText = "app", string appId = "test", string minVersion = "", string privateKey = null) {
 		var packs = KitRules.Load(Path.Combine(work, "packs.json")).Build(PublishDir(version, appText), Server);
 		var text = JsonSerializer.Serialize(new KitManifest { App = appId, Version = version, MinVersion = minVersion,
 			Notes = ["개선"], Files = new() { Setup = new() { Name = "Setup.exe" } }, Packs = packs });
 		File.WriteAllText(Path.Combine(Server, "manifest.json"),
 			JsonSerializer.Serialize(new { manifest = text, signature = KitSign.Sign(text, privateKey ?? key.priv) }));
+		return packs;
 	}
 
 	KitApp Install(string version, bool link = true) {
@@ -160,12 +161,11 @@ public sealed class DesktopKitTests : IDisposable {
 		Assert.False(File.Exists(Path.Combine(app.AppDir, "App.pdb")));
 		Assert.Equal("1.1.0", KitLayout.InstalledVersion(app));
 
-		Publish("1.2.0", "app 1.2");
+		var changed = Publish("1.2.0", "app 1.2")[1];
 		lock (requests) requests.Clear();
 		using var next = Updater(app, "1.1.0");
 		await next.CheckNowAsync();
 		Assert.Equal(KitUpdateState.Ready, next.State);
-		var changed = KitRules.Load(Path.Combine(work, "packs.json")).Build(Path.Combine(work, "publish-1.2.0"), Path.Combine(work, "again"))[1];
 		Assert.Equal(["manifest.json", changed.File], requests);
 		Assert.Equal("app 1.2", File.ReadAllText(Path.Combine(app.AppDir, "App.dll")));
 		Assert.Equal("helper", File.ReadAllText(Path.Combine(app.AppDir, "lib", "Helper.dll")));
