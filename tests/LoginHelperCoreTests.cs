@@ -86,7 +86,7 @@ public class LoginHelperCoreTests
         policy.AskKeywordsEnabled = true;
         Assert.True(policy.MatchesAskKeyword("결제를 진행합니다"));
         Assert.Equal(DialogDecision.Ask, policy.Decide(DialogKind.Prompt, "삭제할까요?", Now));
-        Assert.Equal(DialogDecision.AutoAccept, policy.Decide(DialogKind.Confirm, "삭제할까요?", Now));
+        Assert.Equal(DialogDecision.Ask, policy.Decide(DialogKind.Confirm, "삭제할까요?", Now));
         Assert.Equal(DialogDecision.AutoAccept, policy.Decide(DialogKind.Alert, "저장했습니다", Now));
 
         policy.Pause(Now, TimeSpan.FromMinutes(5));

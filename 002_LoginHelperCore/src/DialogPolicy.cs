@@ -37,10 +37,9 @@ public sealed class DialogPolicy
         // operator, even in acceptAll mode.
         if (IsPaused(now)) return DialogDecision.Ask;
         if (Mode == "askAll") return DialogDecision.Ask;
-        // Confirm and BeforeUnload dialogs are accepted before keywords are checked, so an ask
-        // keyword only affects the remaining kinds.
-        if (kind is DialogKind.Confirm or DialogKind.BeforeUnload) return DialogDecision.AutoAccept;
+        // 묻기 키워드는 종류와 상관없이 자동 수락보다 먼저 본다.
         if (MatchesAskKeyword(message)) return DialogDecision.Ask;
+        if (kind is DialogKind.Confirm or DialogKind.BeforeUnload) return DialogDecision.AutoAccept;
         return DialogDecision.AutoAccept;
     }
 
