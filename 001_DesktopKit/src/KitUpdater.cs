@@ -68,11 +68,10 @@ public sealed class KitUpdater : IDisposable {
 	// 자취 닦기 — 지금 버전과 그 직전 버전은 지키기(롤백 겸용)
 	void TidyUp() {
 		try {
-			Version mine;
 			string rollback = null;
 			// The rollback kept is the highest version below the running one; if the own folder
 			// name is not a version, none is kept.
-			if (Directory.Exists(app.VersionsDir) && KitVersion.TryParse(Path.GetFileName(ownDir), out mine))
+			if (Directory.Exists(app.VersionsDir) && KitVersion.TryParse(Path.GetFileName(ownDir), out var mine))
 				rollback = Directory.GetDirectories(app.VersionsDir)
 					.Select(d => (path: d, ok: KitVersion.TryParse(Path.GetFileName(d), out var v), v))
 					.Where(x => x.ok && x.v < mine).OrderByDescending(x => x.v).Select(x => x.path).FirstOrDefault();
@@ -125,9 +124,9 @@ public sealed class KitUpdater : IDisposable {
 			}
 
 			// 바뀐 팩만 내려받음 — 지금 버전 폴더에서 그대로 쓸 수 있는 것은 건너뜀
-			var current0 = KitLayout.CurrentVersionDir(app) ?? ownDir;
-			var have = KitPacks.ReadRecord(current0);
-			var need = m.Packs.Where(p => !KitPacks.Reusable(app, p, have, current0)).ToList();
+			var currentDir = KitLayout.CurrentVersionDir(app) ?? ownDir;
+			var have = KitPacks.ReadRecord(currentDir);
+			var need = m.Packs.Where(p => !KitPacks.Reusable(app, p, have, currentDir)).ToList();
 			// Total is at least 1 so progress stays defined when every pack is reusable.
 			Progress = (0, Math.Max(1, need.Sum(p => p.Size)));
 			Set(KitUpdateState.Downloading);
@@ -136,7 +135,7 @@ public sealed class KitUpdater : IDisposable {
 			var dir = app.VersionDir(m.Version);
 			// All packs are passed in; the download callback only runs for those BuildAsync does
 			// not reuse.
-			await KitPacks.BuildAsync(app, dir, m.Packs, current0, async (p, path) => {
+			await KitPacks.BuildAsync(app, dir, m.Packs, currentDir, async (p, path) => {
 				using var r = await http.GetAsync(baseUrl + p.File, HttpCompletionOption.ResponseHeadersRead, ct);
 				r.EnsureSuccessStatusCode();
 				await using var src = await r.Content.ReadAsStreamAsync(ct);
