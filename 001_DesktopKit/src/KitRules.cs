@@ -54,7 +54,6 @@ public sealed class KitRules {
 			.Select(f => f[root.Length..])
 			.Where(r => !Skipped(r))
 			.OrderBy(r => r, StringComparer.Ordinal)
-			.ToList()
 			.GroupBy(r => RuleOf(r)?.Name ?? throw new InvalidDataException("어느 팩에도 들지 않는 파일: " + r))
 			.ToDictionary(g => g.Key, g => g.ToList());
 
