@@ -163,7 +163,7 @@ public static class Badge
     public static int? Parse(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return 0;
-        var m = System.Text.RegularExpressions.Regex.Match(text, @"\d+");
+        var m = Regex.Match(text, @"\d+");
         // Only the first run of digits counts: "99+" gives 99, "1,234" gives 1. A digit run too
         // large for int gives null.
         return m.Success && int.TryParse(m.Value, out var n) ? n : null;
